@@ -6,6 +6,13 @@ namespace ModelViewer
 {
     public class App : Application
     {
+        private string m_modelName;
+
+        public App(string modelName)
+        {
+            m_modelName = modelName;
+        }
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
@@ -13,7 +20,7 @@ namespace ModelViewer
             MainWindow mainWindow = new MainWindow();
             mainWindow.Show();
 
-            string modelName = GetModelName();
+            string modelName = string.IsNullOrEmpty(m_modelName) ? GetModelName() : m_modelName;
 
             if (modelName.Length > 0)
             {

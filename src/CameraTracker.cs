@@ -120,8 +120,10 @@ namespace ModelViewer
         {
             try
             {
-                Stream resourceStream = Assembly.GetEntryAssembly().GetManifestResourceStream("ModelViewerLoader." + resourceName);
-                m_eventSource.Cursor = new Cursor(resourceStream);
+                using (Stream resourceStream = Assembly.GetEntryAssembly().GetManifestResourceStream("ModelViewerLoader." + resourceName))
+                {
+                    m_eventSource.Cursor = new Cursor(resourceStream);
+                }
             }
             catch
             {

@@ -13,7 +13,7 @@ namespace ModelViewer
 
         public static void Run(string modelName)
         {
-            App app = new App();
+            App app = new App(modelName);
             app.Run();
         }
     }
