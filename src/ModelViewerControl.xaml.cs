@@ -219,7 +219,7 @@ namespace ModelViewer
             BitmapImage bi = new BitmapImage();
             bi.BeginInit();
             // from a local resource
-            bi.UriSource = new Uri(@"Resources\" + resourceName, @UriKind.RelativeOrAbsolute);
+            bi.UriSource = new Uri(@"Resources\" + resourceName, UriKind.RelativeOrAbsolute);
             bi.EndInit();
 
             image.Source = bi;
