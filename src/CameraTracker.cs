@@ -169,7 +169,7 @@ namespace ModelViewer
                 // Create the transform we will apply to the camera
                 Matrix3D rotationMatrix = new Matrix3D();
                 rotationMatrix.SetIdentity();
-                rotationMatrix.RotateAt(new Quaternion(arbitraryRotationAxis, angleToRotate / Math.PI * 180), centerOfRotation);
+                rotationMatrix.RotateAt(new Quaternion(arbitraryRotationAxis, RadToDeg(angleToRotate)), centerOfRotation);
 
                 m_camera.Position = rotationMatrix.Transform(m_camera.Position);
                 m_camera.LookDirection = rotationMatrix.Transform(m_camera.LookDirection);
